@@ -110,7 +110,7 @@ public class Console : MonoBehaviour
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
     internal static readonly List<string> s_log = new();
 }
 
@@ -210,7 +210,7 @@ public class EnvMan : MonoBehaviour
 public class Heightmap
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
     public static Biome s_worldBiome;
     public static Biome FindBiome(Vector3 point) => s_worldBiome;
 }

@@ -51,7 +51,6 @@ namespace UnityEngine
             foreach (var type in components) AddComponent(type);
         }
 
-        public bool activeSelf => m_active;
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>() => m_components.OfType<T>().Concat(transform.m_children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToArray();
@@ -266,7 +265,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float f) => new(a.x * f, a.y * f, a.z * f);
-        public override string ToString() => $"({x:0.0}, {y:0.0}, {z:0.0})";
     }
 
     // Holds only the facing direction: the plugin turns nothing but creatures it places.
@@ -288,7 +286,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1f, 1f, 1f);
-        public override string ToString() => "#" + ColorUtility.ToHtmlStringRGB(this);
     }
 
     public struct Color32
