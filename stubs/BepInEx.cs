@@ -22,8 +22,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID;
-        public BepInDependency(string guid) => DependencyGUID = guid;
+        public BepInDependency(string guid) { }
     }
 
     public static class Paths
@@ -51,11 +50,10 @@ namespace BepInEx.Configuration
     {
         public string Description;
         public AcceptableValueBase AcceptableValues;
-        public object[] Tags;
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description; AcceptableValues = acceptableValues; Tags = tags;
+            Description = description; AcceptableValues = acceptableValues;
         }
     }
 

@@ -82,7 +82,7 @@ public class Console : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    public static void AddCommand(string name, string help, bool isCheat, Action<string[]> run, Func<List<string>> options) =>
+    public static void AddCommand(string name, bool isCheat, Action<string[]> run, Func<List<string>> options) =>
         s_commands[name] = (isCheat, run, options);
 
     public void Print(string text)

@@ -49,6 +49,6 @@ namespace Jotunn.Managers
     {
         public static CommandManager Instance { get; } = new();
         public void AddConsoleCommand(ConsoleCommand command) =>
-            global::Console.AddCommand(command.Name, command.Help, command.IsCheat, command.Run, command.CommandOptionList);
+            global::Console.AddCommand(command.Name, command.IsCheat, command.Run, command.CommandOptionList);
     }
 }
