@@ -174,7 +174,7 @@ namespace VikingsStarlevel
 
             // The label describes the request, not each creature's roll. The count includes
             // instances that were skipped.
-            string affLabel = randomAffix ? "random affixes" : ((int)affix == 0 ? "no affixes" : Affixes.Tags(affix));
+            string affLabel = randomAffix ? "random affixes" : (affix == Affix.None ? "no affixes" : Affixes.Tags(affix));
             Commands.Print("Spawned " + count + "x " + prefab.name + " with " + stars + " stars, " + affLabel);
         }
 
@@ -223,7 +223,7 @@ namespace VikingsStarlevel
             }
             // Of can return null, which shows "-" for affixes.
             EliteCreature e = EliteCreature.Of(target);
-            string aff = e == null ? "-" : ((int)e.Affixes == 0 ? "none" : Affixes.Tags(e.Affixes));
+            string aff = e == null ? "-" : (e.Affixes == Affix.None ? "none" : Affixes.Tags(e.Affixes));
             string minion = e != null && e.IsMinion ? ", summoned helper (no loot)" : "";
             Commands.Print(Utils.GetPrefabName(target.gameObject) + ": " + (target.GetLevel() - 1) + " stars, affixes: " + aff
                 + ", health " + Mathf.RoundToInt(target.GetHealth()) + "/" + Mathf.RoundToInt(target.GetMaxHealth())

@@ -112,7 +112,7 @@ internal static class Legend
             _asset.spriteSheet = sheet;
             // If the TextMeshPro sprite shader is not found, the plain UI shader is used instead.
             var shader = Shader.Find("TextMeshPro/Sprite") ?? Shader.Find("UI/Default");
-            ((TMP_Asset)_asset).material = new Material(shader) { mainTexture = sheet };
+            _asset.material = new Material(shader) { mainTexture = sheet };
             // Lookup tables must be rebuilt after both tables are filled, or sprite indices will
             // not resolve.
             _asset.UpdateLookupTables();
