@@ -214,10 +214,10 @@ internal static class Legend
             sb.Append("<b>").Append(groups[g]).Append("</b>\n");
             foreach (var a in order[g])
             {
-                _index.TryGetValue(a, out var ii);
-                // TryGetValue leaves ii at 0 for an affix without an icon. The ContainsKey check
+                _index.TryGetValue(a, out var iconIndex);
+                // TryGetValue leaves iconIndex at 0 for an affix without an icon. The ContainsKey check
                 // turns that into -1, so it shows no icon instead of glyph 0.
-                sb.Append(Icon(_index.ContainsKey(a) ? ii : -1))
+                sb.Append(Icon(_index.ContainsKey(a) ? iconIndex : -1))
                     .Append("<color=").Append(Hex(IconColor(a))).Append("><b>").Append(Affixes.Name(a, de))
                     .Append("</b></color>  ").Append(de ? DescDe(a) : Affixes.Description(a)).Append('\n');
             }

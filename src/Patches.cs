@@ -178,11 +178,11 @@ internal static class Patches
             }
 
             var physical = hit.GetTotalPhysicalDamage();
-            var es = physical * Plugin.ElementalDamage.Value;
-            if (Affixes.Has(a, Affix.Fiery)) hit.m_damage.m_fire += es;
-            if (Affixes.Has(a, Affix.Frozen)) hit.m_damage.m_frost += es;
-            if (Affixes.Has(a, Affix.Toxic)) hit.m_damage.m_poison += es;
-            if (Affixes.Has(a, Affix.Shocking)) hit.m_damage.m_lightning += es;
+            var elemental = physical * Plugin.ElementalDamage.Value;
+            if (Affixes.Has(a, Affix.Fiery)) hit.m_damage.m_fire += elemental;
+            if (Affixes.Has(a, Affix.Frozen)) hit.m_damage.m_frost += elemental;
+            if (Affixes.Has(a, Affix.Toxic)) hit.m_damage.m_poison += elemental;
+            if (Affixes.Has(a, Affix.Shocking)) hit.m_damage.m_lightning += elemental;
 
             if (Affixes.Has(a, Affix.Vampiric) && !attacker.IsDead())
                 attacker.Heal(hit.GetTotalDamage() * Plugin.VampiricPercent.Value, true);
