@@ -121,7 +121,7 @@ public class Game : MonoBehaviour
     private void Start() { }
 }
 
-// One peer: every routed RPC reaches this one.
+// One peer: every routed RPC reaches this one, and it owns every object.
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
@@ -165,13 +165,12 @@ public class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
-    public bool IsOwner() => m_zdo.m_owner;
+    public bool IsOwner() => true;
 }
 
 public class ZDO
 {
     private readonly Dictionary<string, object> m_values = new();
-    public bool m_owner = true;
     public string m_prefab;
     public void Set(string name, int value) => m_values[name] = value;
     public void Set(string name, float value) => m_values[name] = value;
@@ -427,10 +426,10 @@ public class ItemDrop : MonoBehaviour { }
 public class StatusEffect : ScriptableObject
 {
     public float m_ttl;
-    public float m_time;
     public EffectList m_startEffects = new();
     public int NameHash() => name.GetStableHashCode();
-    public void ResetTime() => m_time = 0f;
+    // Status effects here never run out, so there is no time to reset.
+    public void ResetTime() { }
     public StatusEffect Clone() => (StatusEffect)MemberwiseClone();
 }
 
@@ -439,13 +438,12 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) =>
-        m_effectPrefabs.Where(e => e.m_enabled).Select(e =>
+        m_effectPrefabs.Select(e =>
         {
             var go = UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot);
             go.transform.SetParent(baseParent);
@@ -468,7 +466,6 @@ public class SEMan
     {
         var se = m_statusEffects.Find(s => s.NameHash() == nameHash);
         if (se == null && ObjectDB.instance.GetStatusEffect(nameHash) is { } prototype) m_statusEffects.Add(se = prototype.Clone());
-        else if (resetTime) se?.ResetTime();
         return se;
     }
 
@@ -503,7 +500,6 @@ public class CharacterDrop : MonoBehaviour
     {
         public GameObject m_prefab;
         public int m_amountMin = 1, m_amountMax = 1;
-        public bool m_levelMultiplier = true;
     }
 
     public List<Drop> m_drops = new();
@@ -516,7 +512,7 @@ public class CharacterDrop : MonoBehaviour
     // Amounts double per star.
     [MethodImpl(NoInlining)]
     public List<KeyValuePair<GameObject, int>> GenerateDropList() => m_drops.Select(d => new KeyValuePair<GameObject, int>(d.m_prefab,
-        UnityEngine.Random.Range(d.m_amountMin, d.m_amountMax + 1) * (d.m_levelMultiplier ? 1 << (m_character.GetLevel() - 1) : 1))).ToList();
+        UnityEngine.Random.Range(d.m_amountMin, d.m_amountMax + 1) * (1 << (m_character.GetLevel() - 1)))).ToList();
 
     internal void OnDeath()
     {
@@ -553,9 +549,7 @@ public class EnemyHud : MonoBehaviour
 {
     private class HudData
     {
-        public Character m_character;
         public GameObject m_gui;
-        public TMP_Text m_name;
     }
 
     public static EnemyHud instance;
@@ -590,7 +584,7 @@ public class EnemyHud : MonoBehaviour
         var name = new GameObject("Name", typeof(RectTransform)).AddComponent<TMP_Text>();
         name.transform.SetParent(gui.transform);
         name.text = c.GetHoverName();
-        m_huds[c] = new HudData { m_character = c, m_gui = gui, m_name = name };
+        m_huds[c] = new HudData { m_gui = gui };
     }
 
     public GameObject GetHud(Character c) => m_huds.TryGetValue(c, out var hud) ? hud.m_gui : null;

@@ -13,26 +13,18 @@ namespace TMPro
 
     public class TMP_Sprite { }
 
+    // Keeps only the index that the lookup table is built from; nothing is drawn.
     public class TMP_SpriteGlyph
     {
         public uint index;
-        public GlyphMetrics metrics;
-        public GlyphRect glyphRect;
-        public float scale;
-        public int atlasIndex;
-
-        public TMP_SpriteGlyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex)
-        {
-            this.index = index; this.metrics = metrics; this.glyphRect = glyphRect; this.scale = scale; this.atlasIndex = atlasIndex;
-        }
+        public TMP_SpriteGlyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex) => this.index = index;
     }
 
     public class TMP_SpriteCharacter
     {
-        public uint unicode;
         public TMP_SpriteGlyph glyph;
         public string name;
-        public TMP_SpriteCharacter(uint unicode, TMP_SpriteGlyph glyph) { this.unicode = unicode; this.glyph = glyph; }
+        public TMP_SpriteCharacter(uint unicode, TMP_SpriteGlyph glyph) => this.glyph = glyph;
     }
 
     public class TMP_SpriteAsset : TMP_Asset

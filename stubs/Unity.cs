@@ -373,33 +373,27 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        private static readonly string[] s_known = { "UI/Default", "TextMeshPro/Sprite" };
-        public static Shader Find(string name) => s_known.Contains(name) ? new Shader { name = name } : null;
+        public static Shader Find(string name) => new() { name = name };
     }
 
     public class Material : Object
     {
-        public Shader shader;
         public Texture mainTexture { get; set; }
-        public Material(Shader shader) => this.shader = shader;
+        public Material(Shader shader) { }
     }
 }
 
 namespace UnityEngine.TextCore
 {
+    // Glyph placement only matters to a renderer, so nothing of it is kept.
     public struct GlyphMetrics
     {
-        public float width, height, horizontalBearingX, horizontalBearingY, horizontalAdvance;
-        public GlyphMetrics(float width, float height, float bearingX, float bearingY, float advance)
-        {
-            this.width = width; this.height = height; horizontalBearingX = bearingX; horizontalBearingY = bearingY; horizontalAdvance = advance;
-        }
+        public GlyphMetrics(float width, float height, float bearingX, float bearingY, float advance) { }
     }
 
     public struct GlyphRect
     {
-        public int x, y, width, height;
-        public GlyphRect(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public GlyphRect(int x, int y, int width, int height) { }
     }
 }
 
